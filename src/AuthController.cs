@@ -144,16 +144,16 @@ namespace GALLANIX.WebServer.Controllers
         public IActionResult SearchSPN([FromBody] LDAPSearchRequest request)
         {
 
-            SPNResponse groups = new AuthHandler().SearchSPN(request);
-            return Ok(groups);
+            SPNResponse spns = new AuthHandler().SearchSPN(request);
+            return Ok(spns);
         }
 
         [HttpPost("cvauth/ldap/search/servers")]
         public IActionResult SearchServers([FromBody] LDAPSearchRequest request)
         {
 
-            LDAPServerResponse groups = new AuthHandler().GetServerList(request);
-            return Ok(groups);
+            LDAPServerResponse servers = new AuthHandler().GetServerList(request);
+            return Ok(servers);
         }
         /// <summary>
         /// The route token {username} binds to userName because ASP.NET Core matches route values
